@@ -99,6 +99,7 @@ namespace RxSetup
                 timer.Start();
                 Click(form, T.Change);
                 Find(form, T.Install);
+                Assert.DoesNotContain(All(form), c => c.Text == Folder);
             }
         }
 
@@ -112,7 +113,8 @@ namespace RxSetup
                 Find(form, T.TabsTitle);
                 var boxes = All(form).OfType<CheckBox>().ToList();
                 Assert.Equal(T.TabNames["settings"] + " — " + T.Always, boxes[1].Text);
-                Assert.False(boxes[1].Enabled);
+                Assert.Equal(new[] { false, false, true, true, true, true, true }, boxes.Select(b => b.Enabled));
+                Assert.Equal(new[] { true, true, true, true, true, false, false }, boxes.Select(b => b.Checked));
                 boxes[5].Checked = true;
                 Click(form, T.TabsDone);
                 Find(form, string.Format(T.TabsLabel, 6, 7));
